@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+
+namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
+{
+    // The built service in a folder of its own, started as `mono Backend.exe` on a terminal (script) and stopped with Ctrl+C.
+    public class BuiltService : IDisposable
+    {
+        private readonly StringBuilder _output = new StringBuilder();
+        private Process _process;
+
+        public BuiltService()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "backend-" + Guid.NewGuid());
+            Directory.CreateDirectory(Folder);
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            }
+        }
+
+        public string Folder { get; }
+
+        public string Output
+        {
+            get
+            {
+                lock (_output)
+                {
+                    return _output.ToString();
+                }
+            }
+        }
+
+        public void SetAppSetting(string key, string value)
+        {
+            var path = Path.Combine(Folder, "Backend.exe.config");
+            var config = XDocument.Load(path);
+            config.Descendants("add").First(e => (string)e.Attribute("key") == key).SetAttributeValue("value", value);
+            config.Save(path);
+        }
+
+        public void Start()
+        {
+            var startInfo = new ProcessStartInfo("script", "-qfec \"mono Backend.exe\" /dev/null")
+            {
+                WorkingDirectory = Folder,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            _process = new Process { StartInfo = startInfo };
+            _process.OutputDataReceived += (s, e) => Append(e.Data);
+            _process.ErrorDataReceived += (s, e) => Append(e.Data);
+            _process.Start();
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+        }
+
+        private void Append(string line)
+        {
+            lock (_output)
+            {
+                _output.AppendLine(line);
+            }
+        }
+
+        public void WaitForOutput(string text, int seconds = 60)
+        {
+            for (var i = 0; i < seconds * 10 && !Output.Contains(text); i++)
+            {
+                Thread.Sleep(100);
+            }
+            if (!Output.Contains(text))
+            {
+                throw new TimeoutException($"\"{text}\" not logged. Output:\n{Output}");
+            }
+        }
+
+        public int Stop()
+        {
+            _process.StandardInput.Write("\u0003");
+            _process.StandardInput.Flush();
+            if (!_process.WaitForExit(20000))
+            {
+                _process.Kill();
+            }
+            _process.WaitForExit();
+            return _process.ExitCode;
+        }
+
+        public void Dispose()
+        {
+            if (_process != null && !_process.HasExited)
+            {
+                _process.Kill();
+                _process.WaitForExit();
+            }
+            Directory.Delete(Folder, true);
+        }
+    }
+}
