@@ -5,31 +5,26 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using Microsoft.Owin.Hosting;
+using Serilog.Events;
 using Xunit;
 
 namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
 {
-    // Startup's pipeline on a local port, as BackendService hosts it, without a database.
-    public class ApiTests : IDisposable
+    // Startup's pipeline on a local port, as BackendService hosts it.
+    public abstract class PipelineTests : IDisposable
     {
         public const string Secret = "change-this-secret";
-        private readonly TestLog _log = TestLog.Install();
-        private readonly IDisposable _host;
-        private readonly HttpClient _client;
-
-        public ApiTests()
-        {
-            _host = WebApp.Start<Startup>("http://+:4712");
-            _client = new HttpClient { BaseAddress = new Uri("http://localhost:4712/") };
-        }
+        protected readonly TestLog Log = TestLog.Install();
+        protected readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://localhost:4712/") };
+        private readonly IDisposable _host = WebApp.Start<Startup>("http://+:4712");
 
         public void Dispose()
         {
-            _client.Dispose();
+            Client.Dispose();
             _host.Dispose();
         }
 
-        public static HttpRequestMessage Post(string path, string json, string secret)
+        protected HttpResponseMessage Post(string path, string json, string secret = Secret)
         {
             var request = new HttpRequestMessage(HttpMethod.Post, path)
             {
@@ -39,55 +34,51 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
             {
                 request.Headers.Add("X-SHARED-SECRET", secret);
             }
-            return request;
+            return Client.SendAsync(request).Result;
         }
 
-        [Fact]
-        public void CallsWithoutTheSharedSecretAreForbidden()
+        protected string PostOk(string path, string json)
         {
-            foreach (var secret in new[] { null, "wrong" })
-            {
-                var sql = _client.SendAsync(Post("api/Sql/ExecuteScalar", "{\"Sql\":\"SELECT 1\"}", secret)).Result;
-                Assert.Equal(HttpStatusCode.Forbidden, sql.StatusCode);
-                Assert.Equal("", sql.Content.ReadAsStringAsync().Result);
-            }
-            var file = _client.GetAsync("api/File/GetFromSql?connectionString=x&fkArchive=1&fkArchivFilesRevision=1").Result;
-            Assert.Equal(HttpStatusCode.Forbidden, file.StatusCode);
+            var response = Post(path, json);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return response.Content.ReadAsStringAsync().Result;
         }
 
-        [Fact]
-        public void StatusReportsTheDatabaseError()
-        {
-            var status = _client.GetStringAsync("status").Result;
-            Assert.StartsWith("\"ERR - ", status);
-        }
-
-        [Fact]
-        public void FailingActionIsLoggedWithControllerActionAndArguments()
-        {
-            var body = "{\"Sql\":\"SELECT 42\",\"ConnectionStringOverride\":\"Data Source=127.0.0.1,1;Connect Timeout=1\"}";
-            var response = _client.SendAsync(Post("api/Sql/ExecuteScalar", body, Secret)).Result;
-
-            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            var logged = WaitFor(() => _log.Events.FirstOrDefault(e => e.Exception != null && e.RenderMessage().StartsWith("Error during handling API request.")));
-            var message = logged.RenderMessage();
-            Assert.Contains("Controller: Alvedor.InfoCenter.OnPremisesBackend.Controllers.SqlController", message);
-            Assert.Contains("Action: ExecuteScalar", message);
-            Assert.Contains("SELECT 42", message);
-        }
-
-        public static T WaitFor<T>(Func<T> find) where T : class
+        protected LogEvent WaitForLog(string start)
         {
             for (var i = 0; i < 100; i++)
             {
-                var found = find();
+                var found = Log.Events.FirstOrDefault(e => e.RenderMessage().StartsWith(start));
                 if (found != null)
                 {
                     return found;
                 }
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("Not found in time.");
+            throw new TimeoutException($"\"{start}\" not logged.");
+        }
+    }
+
+    // No database is reachable here.
+    public class ApiTests : PipelineTests
+    {
+        [Fact]
+        public void CallsWithoutTheSharedSecretAreForbidden()
+        {
+            foreach (var secret in new[] { null, "wrong" })
+            {
+                var sql = Post("api/Sql/ExecuteScalar", "{\"Sql\":\"SELECT 1\"}", secret);
+                Assert.Equal(HttpStatusCode.Forbidden, sql.StatusCode);
+                Assert.Equal("", sql.Content.ReadAsStringAsync().Result);
+            }
+            var file = Client.GetAsync("api/File/GetFromSql?connectionString=x&fkArchive=1&fkArchivFilesRevision=1").Result;
+            Assert.Equal(HttpStatusCode.Forbidden, file.StatusCode);
+        }
+
+        [Fact]
+        public void StatusReportsTheDatabaseError()
+        {
+            Assert.StartsWith("\"ERR - ", Client.GetStringAsync("status").Result);
         }
     }
 }

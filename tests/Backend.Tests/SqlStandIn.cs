@@ -1,0 +1,55 @@
+using System;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+
+namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
+{
+    // Starts stubs/SqlServer on the port of App.config's Default connection, with a new database made from src/Schema.sql.
+    public class SqlStandIn : IDisposable
+    {
+        private readonly string _database = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+        private readonly Process _process;
+
+        public SqlStandIn()
+        {
+            _process = StandIn.Start("SqlServer", $"14330 \"{_database}\" \"{StandIn.Repository}/src/Schema.sql\"", "listening");
+            // A failed open before makes SqlClient's pool answer with that failure for a while.
+            SqlConnection.ClearAllPools();
+        }
+
+        public void Dispose()
+        {
+            StandIn.Stop(_process);
+            SqlConnection.ClearAllPools();
+            File.Delete(_database);
+        }
+    }
+
+    public static class StandIn
+    {
+        public static readonly string Repository = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+
+        // Runs the built stand-in stubs/<name> with dotnet and waits until it prints the expected text.
+        public static Process Start(string name, string arguments, string expected)
+        {
+            var dll = Directory.GetFiles(Path.Combine(Repository, "stubs", name, "bin"), name + ".dll", SearchOption.AllDirectories)[0];
+            var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            string line;
+            while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains(expected))
+            {
+            }
+            return process;
+        }
+
+        public static void Stop(Process process)
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+    }
+}
