@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
-using System.Threading;
 using Microsoft.Owin.Hosting;
 using Serilog.Events;
 using Xunit;
@@ -46,16 +45,9 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
 
         protected LogEvent WaitForLog(string start)
         {
-            for (var i = 0; i < 100; i++)
-            {
-                var found = Log.Events.FirstOrDefault(e => e.RenderMessage().StartsWith(start));
-                if (found != null)
-                {
-                    return found;
-                }
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException($"\"{start}\" not logged.");
+            LogEvent found = null;
+            StandIn.WaitUntil(() => (found = Log.Events.FirstOrDefault(e => e.RenderMessage().StartsWith(start))) != null, $"\"{start}\" logged");
+            return found;
         }
     }
 

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 
 namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
@@ -71,22 +70,18 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
             }
         }
 
-        public void WaitForOutput(string text, int seconds = 60)
+        public void WaitForOutput(string text)
         {
-            for (var i = 0; i < seconds * 10 && !Output.Contains(text); i++)
-            {
-                Thread.Sleep(100);
-            }
-            if (!Output.Contains(text))
-            {
-                throw new TimeoutException($"\"{text}\" not logged. Output:\n{Output}");
-            }
+            StandIn.WaitUntil(() => Output.Contains(text), $"\"{text}\" in the output:\n{Output}");
         }
 
         public int Stop()
         {
-            _process.StandardInput.Write("\u0003");
-            _process.StandardInput.Flush();
+            if (!_process.HasExited)
+            {
+                _process.StandardInput.Write("\u0003");
+                _process.StandardInput.Flush();
+            }
             if (!_process.WaitForExit(20000))
             {
                 _process.Kill();

@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 
 namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
 {
@@ -44,6 +45,19 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
             {
             }
             return process;
+        }
+
+        public static void WaitUntil(Func<bool> condition, string what, int seconds = 60)
+        {
+            for (var i = 0; i < seconds * 10; i++)
+            {
+                if (condition())
+                {
+                    return;
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("Waited in vain for " + what);
         }
 
         public static void Stop(Process process)
