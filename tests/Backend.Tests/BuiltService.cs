@@ -36,11 +36,20 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
             }
         }
 
+        // An appSettings key, or an applicationSettings setting's name.
         public void SetAppSetting(string key, string value)
         {
             var path = Path.Combine(Folder, "Backend.exe.config");
             var config = XDocument.Load(path);
-            config.Descendants("add").First(e => (string)e.Attribute("key") == key).SetAttributeValue("value", value);
+            var setting = config.Descendants("add").FirstOrDefault(e => (string)e.Attribute("key") == key);
+            if (setting != null)
+            {
+                setting.SetAttributeValue("value", value);
+            }
+            else
+            {
+                config.Descendants("setting").First(e => (string)e.Attribute("name") == key).Element("value").Value = value;
+            }
             config.Save(path);
         }
 
@@ -54,6 +63,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             _process = new Process { StartInfo = startInfo };
             _process.OutputDataReceived += (s, e) => Append(e.Data);
             _process.ErrorDataReceived += (s, e) => Append(e.Data);

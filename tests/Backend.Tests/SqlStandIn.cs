@@ -34,7 +34,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
         // Runs the built stand-in stubs/<name> with dotnet and waits until it prints the expected text.
         public static Process Start(string name, string arguments, string expected)
         {
-            var dll = Directory.GetFiles(Path.Combine(Repository, "stubs", name, "bin"), name + ".dll", SearchOption.AllDirectories)[0];
+            var dll = Built(name, name + ".dll");
             var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}")
             {
                 UseShellExecute = false,
@@ -45,6 +45,11 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
             {
             }
             return process;
+        }
+
+        public static string Built(string name, string file)
+        {
+            return Directory.GetFiles(Path.Combine(Repository, "stubs", name, "bin"), file, SearchOption.AllDirectories)[0];
         }
 
         public static void WaitUntil(Func<bool> condition, string what, int seconds = 60)
