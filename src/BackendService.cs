@@ -1,9 +1,12 @@
 /*
- * Hosts the OWIN web API on the configured port for any host name. Start opens the listener and
- * Stop disposes it. Calling Stop twice, or before Start, does nothing.
+ * Hosts the OWIN web API on the configured port for any host name. Start starts the uptime tracker
+ * and opens the listener, Stop stops the tracker and disposes the listener. Calling Stop twice, or
+ * before Start, does nothing.
  */
 using Microsoft.Owin.Hosting;
+using Serilog;
 using System;
+using System.Configuration;
 
 namespace Alvedor.InfoCenter.OnPremisesBackend
 {
@@ -11,6 +14,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend
     {
         private readonly int _port;
         private IDisposable _host;
+        private readonly UptimeTracker _uptimeTracker = new UptimeTracker(ConfigurationManager.ConnectionStrings["Default"].ConnectionString, Log.Logger);
 
         public BackendService(int port)
         {
@@ -19,6 +23,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend
 
         public bool Start()
         {
+            _uptimeTracker.Start();
             _host = WebApp.Start<Startup>(url: $"http://+:{_port}");
 
             return true;
@@ -26,6 +31,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend
 
         public bool Stop()
         {
+            _uptimeTracker.Stop();
             if(_host != null)
             {
                 _host.Dispose();

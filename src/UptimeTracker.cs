@@ -78,9 +78,9 @@ namespace Alvedor.InfoCenter.OnPremisesBackend
             {
                 var task = _task;
                 _task = null;
-                // Waits at most one second. If the loop is inside a SQL call, it may finish that
-                // call after Stop returns.
-                task.Wait(_STOPPING_WAIT_TIME);
+                // Waits at most one second for the loop to end, canceled or not. If the loop is
+                // inside a SQL call, it may finish that call after Stop returns.
+                Task.WhenAny(task).Wait(_STOPPING_WAIT_TIME);
             }
         }
 

@@ -23,6 +23,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
                     File.WriteAllText(Path.Combine(service.Folder, "security.ini"), "[Identity]\nUserName=user\nPassword=pass\n");
                     service.Start();
                     service.WaitForOutput("Configuration loaded: Username: user | Url: http://127.0.0.1:14340/ | Reconnect between: 1-1s");
+                    service.WaitForOutput("service is now running");
                     HttpResponseMessage response = null;
                     StandIn.WaitUntil(() =>
                     {

@@ -2,6 +2,7 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Net.Http;
+using System.Threading;
 using Xunit;
 
 namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
@@ -39,6 +40,25 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
                 Assert.Contains("No content of the ini-file found in database.", log);
                 Assert.Contains("AutoUpdater is deactivated", log);
                 Assert.False(File.Exists(Path.Combine(service.Folder, "security.ini")));
+            }
+        }
+
+        [Fact]
+        public void UptimeCounterGrowsEveryTenSecondsWhileTheServiceRuns()
+        {
+            const string counter = "SELECT UptimeCounter FROM dbo.UptimeTracking WHERE Id = 1";
+            using (var service = new BuiltService())
+            {
+                service.Start();
+                service.WaitForOutput("service is now running");
+                StandIn.WaitUntil(() => Sql(counter) != null, "the counter's row");
+                var first = (long)Sql(counter);
+                StandIn.WaitUntil(() => (long)Sql(counter) == first + 1, "the counter to grow", 15);
+                service.Stop();
+
+                var stopped = Sql(counter);
+                Thread.Sleep(11000);
+                Assert.Equal(stopped, Sql(counter));
             }
         }
 
