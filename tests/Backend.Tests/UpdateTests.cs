@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using Alvedor.InfoCenter.OnPremisesBackend.Update;
 using Xunit;
@@ -15,8 +16,13 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
             var ftpFolder = Path.Combine(Path.GetTempPath(), "ftp-" + Guid.NewGuid());
             Directory.CreateDirectory(Path.Combine(ftpFolder, "OpcUpdater"));
             File.Copy(StandIn.Built("OpcUpdater", "update.exe"), Path.Combine(ftpFolder, "OpcUpdater", "update.exe"));
-            var record = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ALVEDOR Informationssysteme GmbH", "alvedor-OpcUpdater", "update.args.txt");
-            File.Delete(record);
+            // The updater records its arguments beside itself, two folders below the common application data.
+            Func<string> record = () => Directory.GetDirectories(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData))
+                .SelectMany(Directory.GetDirectories).Select(d => Path.Combine(d, "update.args.txt")).FirstOrDefault(File.Exists);
+            if (record() != null)
+            {
+                File.Delete(record());
+            }
             var ftp = Process.Start("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p 14321 -u \"<FTP_USER>\" -P \"<FTP_PASSWORD>\" -d \"{ftpFolder}\"");
             var webService = StandIn.Start("OuAuthService", "14350 127.0.0.1:14321 \"<CRYPTER_KEY>\"", "listening");
             try
@@ -39,9 +45,9 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
                     service.SetAppSetting("Alvedor_InfoCenter_OnPremisesBackend_OuAuthService_Service", "http://127.0.0.1:14350/OUAuth/Service.asmx");
                     service.Start();
                     service.WaitForOutput("*** Update job starts in 1 minutes. ***");
-                    StandIn.WaitUntil(() => File.Exists(record) && File.ReadAllText(record).Contains("Backend.exe"), "the updater", 100);
+                    StandIn.WaitUntil(() => record() != null && File.ReadAllText(record()).Contains("Backend.exe"), "the updater", 100);
 
-                    var arguments = File.ReadAllLines(record);
+                    var arguments = File.ReadAllLines(record());
                     Assert.Contains("Backend.exe", File.ReadAllText($"/proc/{arguments[0]}/cmdline"));
                     Assert.Equal("AlvedorInfoCenterOnPremisesBackend", arguments[1]);
                     Assert.Equal(Path.Combine(service.Folder, "Backend.exe"), arguments[2]);
