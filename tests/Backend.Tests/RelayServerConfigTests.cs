@@ -26,7 +26,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
             Directory.Delete(_directory, true);
         }
 
-        public static void SetAppSetting(string key, string value)
+        private static void SetAppSetting(string key, string value)
         {
             var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
             var config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
