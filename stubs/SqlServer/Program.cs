@@ -252,7 +252,7 @@ namespace SqlServer
 
         // The T-SQL that Back end and its schema use, in SQLite's words. NEWID, GETDATE and
         // DATALENGTH are functions of the connection.
-        public static string Translate(string sql)
+        private static string Translate(string sql)
         {
             sql = Regex.Replace(sql, @"(\[dbo\]|\bdbo)\.", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\(\s*MAX\s*\)", "", RegexOptions.IgnoreCase);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -39,7 +38,5 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
                 }
             }
         }
-
-        public string[] Messages => Events.Select(e => e.RenderMessage()).ToArray();
     }
 }
