@@ -64,6 +64,8 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
                 RedirectStandardError = true
             };
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // Mono hands Ctrl+C to Console.CancelKeyPress only on a terminal it drives, which TERM=dumb is not.
+            startInfo.EnvironmentVariables["TERM"] = "xterm";
             _process = new Process { StartInfo = startInfo };
             _process.OutputDataReceived += (s, e) => Append(e.Data);
             _process.ErrorDataReceived += (s, e) => Append(e.Data);
