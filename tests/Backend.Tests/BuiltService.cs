@@ -55,7 +55,8 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
 
         public void Start()
         {
-            var startInfo = new ProcessStartInfo("script", "-qfec \"mono Backend.exe\" /dev/null")
+            // exec: a shell left waiting as mono's parent (dash, where SHELL is unset) would die of the Ctrl+C itself.
+            var startInfo = new ProcessStartInfo("script", "-qfec \"exec mono Backend.exe\" /dev/null")
             {
                 WorkingDirectory = Folder,
                 UseShellExecute = false,
