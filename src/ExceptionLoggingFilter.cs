@@ -9,6 +9,7 @@ using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
@@ -29,9 +30,9 @@ namespace Alvedor.InfoCenter.OnPremisesBackend
         /// exception, any status from 500 upward is logged too: a 503 whose body is "busy" yields a
         /// message ending in "Response: busy". Statuses below 500 are never logged.
         /// </summary>
-        public override async void OnActionExecuted(HttpActionExecutedContext ctx)
+        public override async Task OnActionExecutedAsync(HttpActionExecutedContext ctx, CancellationToken cancellationToken)
         {
-            base.OnActionExecuted(ctx);
+            await base.OnActionExecutedAsync(ctx, cancellationToken);
 
             if (ctx.Exception != null)
             {

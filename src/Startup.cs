@@ -21,11 +21,11 @@ namespace Alvedor.InfoCenter.OnPremisesBackend
             var container = RegisterServices();
             app.UseAutofacMiddleware(container);
 
-            // The Always policy returns full exception details to every caller, not only local
-            // ones.
+            // Full exception details go to local callers only (the relay connector calls from this
+            // machine); remote callers get a generic error.
             var config = new HttpConfiguration()
             {
-                IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always,
+                IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.LocalOnly,
                 DependencyResolver = new AutofacWebApiDependencyResolver(container)
             };
 

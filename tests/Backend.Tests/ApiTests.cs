@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using Microsoft.Owin.Hosting;
+using Owin;
 using Serilog.Events;
 using Xunit;
 
@@ -71,6 +72,20 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
         public void StatusReportsTheDatabaseError()
         {
             Assert.StartsWith("\"ERR - ", Client.GetStringAsync("status").Result);
+        }
+
+        [Fact]
+        public void FailuresShowTheirDetailsToLocalCallersOnly()
+        {
+            const string unreachable = "{\"Sql\":\"SELECT 1\",\"ConnectionStringOverride\":\"Data Source=127.0.0.1,1;Connect Timeout=1\"}";
+            Assert.Contains("\"StackTrace\"", Post("api/Sql/ExecuteScalar", unreachable).Content.ReadAsStringAsync().Result);
+            // Mono's listener takes a call to this machine's own address as local, so the remote caller is marked here.
+            using (WebApp.Start("http://+:4713", app => new Startup().Configuration(app.Use((context, next) => { context.Set("server.IsLocal", false); return next(); }))))
+            {
+                var remote = Post("http://localhost:4713/api/Sql/ExecuteScalar", unreachable);
+                Assert.Equal(HttpStatusCode.InternalServerError, remote.StatusCode);
+                Assert.Equal("{\"Message\":\"An error has occurred.\"}", remote.Content.ReadAsStringAsync().Result);
+            }
         }
     }
 }
