@@ -36,7 +36,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
 
             var random = new Random();
             var hour = random.Next(1, 5);
-            var minute = random.Next(0, 59);
+            var minute = random.Next(0, 60);
             _logger.Information($"*** Nightly-Update job starts at {hour}:{minute}. ***");
 
             var triggerDaily = TriggerBuilder.Create()

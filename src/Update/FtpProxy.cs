@@ -11,6 +11,8 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
 
         private const string ValueUseProxyHttp = "UseProxyHTTP";
         private const string ValueProxyAddress = "ProxyAddress";
+        private const string ValueProxyPort = "ProxyPort";
+        private const string ValueUseProxyAuth = "UseProxyAuth";
         private const string ValueProxyUser = "ProxyUser";
         private const string ValueProxyPassword = "ProxyPassword";
         private const string ValueProxyDomain = "ProxyDomain";
@@ -43,8 +45,8 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
         {
             var useProxy = Interaction.GetSetting(SubKeyName, SectionName, ValueUseProxyHttp, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
             var proxyAddress = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyAddress, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            int.TryParse(Interaction.GetSetting(SubKeyName, SectionName, ValueProxyAddress, ""), out var proxyPort); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            var useProxyAuthentifizierung = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyAddress, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
+            int.TryParse(Interaction.GetSetting(SubKeyName, SectionName, ValueProxyPort, ""), out var proxyPort); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
+            var useProxyAuthentifizierung = Interaction.GetSetting(SubKeyName, SectionName, ValueUseProxyAuth, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
             var proxyUser = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyUser, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
             var proxyPassword = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyPassword, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
             var proxyDomain = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyDomain, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$

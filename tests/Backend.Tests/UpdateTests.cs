@@ -2,8 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using Alvedor.InfoCenter.OnPremisesBackend.Update;
+using Microsoft.VisualBasic;
 using Xunit;
 
 namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
@@ -73,6 +75,28 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
         public void NoProxySettingsMeanNoProxy()
         {
             Assert.Null(new FtpProxy().Get);
+        }
+
+        [Fact]
+        public void TheFtpProxySettingsGiveItsPortAndCredentials()
+        {
+            const string program = "ALVEDOR Bauhandwerk 2000";
+            foreach (var setting in new[] { "UseProxyHTTP=Wahr", "ProxyHttpWieFtp=Wahr", "ProxyAddress=proxy.example", "ProxyPort=3128", "UseProxyAuth=Wahr", "ProxyUser=me", "ProxyPassword=pw", "ProxyDomain=dom" })
+            {
+                Interaction.SaveSetting(program, "OnlineUpdate", setting.Split('=')[0], setting.Split('=')[1]);
+            }
+            try
+            {
+                var proxy = (WebProxy)new FtpProxy().Get;
+
+                Assert.Equal(new Uri("http://proxy.example:3128"), proxy.Address);
+                var credentials = (NetworkCredential)proxy.Credentials;
+                Assert.Equal("dom\\me:pw", $"{credentials.Domain}\\{credentials.UserName}:{credentials.Password}");
+            }
+            finally
+            {
+                Interaction.DeleteSetting(program);
+            }
         }
     }
 }
