@@ -5,30 +5,30 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
 
     public class Crypter
     {
-        public string Encrypt(string input, string salt)
+        public string Decrypt(string input, string key)
         {
-            var ctout = 0;
+            var keyPosition = 0;
             var result = "";
-            var ml = input.Length;
-            var kwpct = 1;
+            var inputLength = input.Length;
+            var pairNumber = 1;
 
             do
             {
-                ctout++;
-                if (ctout > salt.Length)
+                keyPosition++;
+                if (keyPosition > key.Length)
                 {
-                    ctout = 1;
+                    keyPosition = 1;
                 }
-                var buf = System.Convert.ToInt64(Strings.Asc(Strings.Mid(salt, ctout, 1)));
-                if (kwpct > Strings.Len(input) / 2)
+                var keyCode = Strings.Asc(Strings.Mid(key, keyPosition, 1));
+                if (pairNumber > Strings.Len(input) / 2)
                 {
                     break;
                 }
-                var ti = System.Convert.ToInt64(Conversions.ToByte("&H" + Strings.Mid(input, (kwpct*2)-1, 2)))
-                    ^ buf;
-                result += Conversions.ToString(Strings.Chr(System.Convert.ToInt32(ti)));
-                kwpct++;
-            } while (kwpct <= ml);
+                var decodedCode = Conversions.ToByte("&H" + Strings.Mid(input, (pairNumber*2)-1, 2))
+                    ^ keyCode;
+                result += Strings.Chr(decodedCode);
+                pairNumber++;
+            } while (pairNumber <= inputLength);
             return result;
         }
     }

@@ -90,7 +90,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
                     Proxy = _ftpProxy.Get
                 };
                 var result = service.GetOUInfo("", Programm.bnWin, "");
-                var fpturi = _crypter.Encrypt(result[0], "<CRYPTER_KEY>");
+                var fpturi = _crypter.Decrypt(result[0], "<CRYPTER_KEY>");
                 return fpturi;
             });
         }

@@ -67,8 +67,8 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Tests
         [Fact]
         public void CrypterReadsHexPairsAgainstTheRepeatedKey()
         {
-            Assert.Equal("ki", new Crypter().Encrypt("0A0B", "ab"));
-            Assert.Equal("aba", new Crypter().Encrypt("000000", "ab"));
+            Assert.Equal("ki", new Crypter().Decrypt("0A0B", "ab"));
+            Assert.Equal("aba", new Crypter().Decrypt("000000", "ab"));
         }
 
         [Fact]
