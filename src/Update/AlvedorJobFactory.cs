@@ -16,13 +16,13 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
 
         public IJob NewJob(TriggerFiredBundle bundle, IScheduler scheduler)
         {
-            _logger.Debug($"Job requested.");
+            _logger.Debug("Job requested.");
             return new UpdateJob(_logger, _serviceName);
         }
 
         public void ReturnJob(IJob job)
         {
-            _logger.Debug($"Job returned.");
+            _logger.Debug("Job returned.");
         }
     }
 }

@@ -9,7 +9,6 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
     using OuAuthService;
     using Quartz;
     using Serilog;
-    using Programm = OuAuthService.Programm;
 
     public class UpdateJob : IJob
     {
@@ -30,9 +29,9 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
         public async Task Execute(IJobExecutionContext context)
         {
             _logger.Information("Update job is started.");
-            var fpturi = await GetFtpUri();
-            _logger.Debug($"Fpturi: {fpturi}");
-            var req = (FtpWebRequest)WebRequest.Create($"ftp://{fpturi}/OpcUpdater/update.exe");
+            var ftpUri = await GetFtpUri();
+            _logger.Debug($"Fpturi: {ftpUri}");
+            var req = (FtpWebRequest)WebRequest.Create($"ftp://{ftpUri}/OpcUpdater/update.exe");
 
             req.Method = WebRequestMethods.Ftp.DownloadFile;
 
@@ -47,7 +46,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
             }
             localDest += @"ALVEDOR Informationssysteme GmbH\alvedor-OpcUpdater\";
 
-            var dirInfo = new DirectoryInfo((localDest));
+            var dirInfo = new DirectoryInfo(localDest);
             if (!dirInfo.Exists)
             {
                 dirInfo.Create();
@@ -74,11 +73,11 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
                 }
             }
 
-            var callDirectory = Assembly.GetEntryAssembly().Location;
+            var programPath = Assembly.GetEntryAssembly().Location;
             var processId = Process.GetCurrentProcess().Id;
 
             Process.Start(fileInfo.FullName,
-                $"{processId} \"{_serviceName}\" \"{callDirectory}\"");
+                $"{processId} \"{_serviceName}\" \"{programPath}\"");
         }
 
         private async Task<string> GetFtpUri()
@@ -90,8 +89,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
                     Proxy = _ftpProxy.Get
                 };
                 var result = service.GetOUInfo("", Programm.bnWin, "");
-                var fpturi = _crypter.Decrypt(result[0], "<CRYPTER_KEY>");
-                return fpturi;
+                return _crypter.Decrypt(result[0], "<CRYPTER_KEY>");
             });
         }
     }
