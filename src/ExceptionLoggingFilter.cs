@@ -119,9 +119,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend
         {
             try
             {
-                var controller = ctx.ControllerContext.Controller;
-                var type = controller.GetType();
-                return type.FullName;
+                return ctx.ControllerContext.Controller.GetType().FullName;
             }
             catch (Exception)
             {

@@ -153,8 +153,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend
             }).Run();
 
             // Casts the TopshelfExitCode to int; 0 means success.
-            var exitCode = (int)result;
-            return exitCode;
+            return (int)result;
         }
 
         /// <summary>
@@ -165,8 +164,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend
         {
             logger.Information("Trying to create ini-file from database.");
 
-            var connStrings = ConfigurationManager.ConnectionStrings;
-            var connString = connStrings["Default"];
+            var connString = ConfigurationManager.ConnectionStrings["Default"];
             if (!string.IsNullOrWhiteSpace(connString?.ConnectionString))
             {
                 try
@@ -210,9 +208,7 @@ namespace Alvedor.InfoCenter.OnPremisesBackend
                     sqlCommand.CommandText = "SELECT GrdInhalt FROM dbo.GrdFelde WHERE GrdNummer = @key";
                     sqlCommand.Parameters.AddWithValue("@key", "TT2ALVEDOR2015");
                     // ExecuteScalar reads only the first column of the first row.
-                    var content = (string)sqlCommand.ExecuteScalar();
-
-                    return content;
+                    return (string)sqlCommand.ExecuteScalar();
                 }
             }
         }

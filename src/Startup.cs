@@ -5,7 +5,6 @@
  */
 using Autofac;
 using Autofac.Integration.WebApi;
-using Alvedor.InfoCenter.OnPremisesBackend;
 using Owin;
 using System.Net.Http.Formatting;
 using System.Reflection;
