@@ -43,18 +43,18 @@ namespace Alvedor.InfoCenter.OnPremisesBackend.Update
 
         private IWebProxy LadeProxyAusRegistry()
         {
-            var useProxy = Interaction.GetSetting(SubKeyName, SectionName, ValueUseProxyHttp, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            var proxyAddress = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyAddress, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            int.TryParse(Interaction.GetSetting(SubKeyName, SectionName, ValueProxyPort, ""), out var proxyPort); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            var useProxyAuthentifizierung = Interaction.GetSetting(SubKeyName, SectionName, ValueUseProxyAuth, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            var proxyUser = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyUser, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            var proxyPassword = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyPassword, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            var proxyDomain = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyDomain, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
+            var useProxy = Interaction.GetSetting(SubKeyName, SectionName, ValueUseProxyHttp, "");
+            var proxyAddress = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyAddress, "");
+            int.TryParse(Interaction.GetSetting(SubKeyName, SectionName, ValueProxyPort, ""), out var proxyPort);
+            var useProxyAuthentifizierung = Interaction.GetSetting(SubKeyName, SectionName, ValueUseProxyAuth, "");
+            var proxyUser = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyUser, "");
+            var proxyPassword = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyPassword, "");
+            var proxyDomain = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyDomain, "");
 
-            var proxyAddressHTTP = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyAddressHttp, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            int.TryParse(Interaction.GetSetting(SubKeyName, SectionName, ValueProxyPortHttp, ""), out var proxyPortHTTP); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            var useProxyAuthentifizierungHTTP = Interaction.GetSetting(SubKeyName, SectionName, ValueUseProxyAuthHttp, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
-            var proxyHttpWieFtp = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyHttpWieFtp, ""); //$NON-NLS-1$ //$NON-NLS-2$ //$NON-NLS-3$
+            var proxyAddressHTTP = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyAddressHttp, "");
+            int.TryParse(Interaction.GetSetting(SubKeyName, SectionName, ValueProxyPortHttp, ""), out var proxyPortHTTP);
+            var useProxyAuthentifizierungHTTP = Interaction.GetSetting(SubKeyName, SectionName, ValueUseProxyAuthHttp, "");
+            var proxyHttpWieFtp = Interaction.GetSetting(SubKeyName, SectionName, ValueProxyHttpWieFtp, "");
 
             if (useProxy == null || !useProxy.Equals("Wahr", StringComparison.CurrentCultureIgnoreCase))
             {
